@@ -3,11 +3,24 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using SpookScope.Config;
-using SpookScope.Helpers;
 using UnityEngine;
 
 namespace SpookScope.Core
 {
+    /// <summary>
+    /// One dropped camera's beacon for the HUD, rebuilt each frame: where it is, where to draw
+    /// it, and what its tape holds.
+    /// </summary>
+    public sealed class DroppedCameraPing
+    {
+        public Vector3 WorldPosition;
+        public Vector2 ScreenPositionGui;
+        public bool IsOnScreen;
+        public float DistanceMeters;
+        public float FilmPercent;
+        public int EstimatedViewsOnDisc;
+    }
+
     /// <summary>
     /// Keeps a set of known video cameras and rebuilds on-screen beacons for dropped ones. It also
     /// picks the camera to report telemetry for.

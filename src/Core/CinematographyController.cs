@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using SpookScope.Config;
-using SpookScope.Helpers;
 using UnityEngine;
 using UnityEngine.Rendering;
 

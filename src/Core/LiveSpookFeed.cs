@@ -147,7 +147,7 @@ namespace SpookScope.Core
 
             if (string.IsNullOrWhiteSpace(rawComment))
             {
-                string subjectName = Helpers.SubjectScanner.CleanSubjectName(best.contentEvent.GetType().Name);
+                string subjectName = SubjectScanner.CleanSubjectName(best.contentEvent.GetType().Name);
                 rawComment = $"DID YOU JUST SEE THAT {subjectName}?!";
             }
 

@@ -7,6 +7,25 @@ using Zorro.Core;
 namespace SpookScope.Core
 {
     /// <summary>
+    /// One subject found by a scan: who it is, where to draw its bracket, and how many of its
+    /// clips the tape already counts. A struct, so a refresh copies it, edits it and stores it back.
+    /// </summary>
+    public struct TrackedSubjectTarget
+    {
+        public string DisplayName;
+        public ushort ContentId;
+        public int InstanceId;
+        public Vector3 WorldPosition;
+        public Vector2 ScreenPositionGui;
+        public float DistanceMeters;
+        public int AcceptedClips;
+        public int MaxClips;
+        public bool IsActivelyScoring;
+        public bool IsSaturated;
+        public float SingleFrameRawValue;
+    }
+
+    /// <summary>
     /// Keeps at most 4 subjects from a fixed 9-point viewport ray grid. It holds shared static
     /// state and reuses its lists between calls.
     /// </summary>
