@@ -167,26 +167,20 @@ namespace SpookScope.Example
                     crewCamera.Grab(crewmate);
                     crewCamera.SetRecording(args.Length == 4);
                     return true;
+                case "drop" when args.Length == 0 && _heldCamera != null:
+                    _heldCamera.Drop();
+                    _heldCamera = null;
+                    return true;
+                case "record" when args.Length == 0 && _heldCamera != null:
+                    _heldCamera.SetRecording(!_heldCamera.recording);
+                    return true;
+                case "flip" when args.Length == 0 && _heldCamera != null:
+                    _heldCamera.Flip();
+                    return true;
                 case "drop" when args.Length == 0:
                 case "record" when args.Length == 0:
                 case "flip" when args.Length == 0:
-                    if (_heldCamera == null)
-                    {
-                        Console.WriteLine("error: the player holds no camera");
-                    }
-                    else if (command == "drop")
-                    {
-                        _heldCamera.Drop();
-                        _heldCamera = null;
-                    }
-                    else if (command == "record")
-                    {
-                        _heldCamera.SetRecording(!_heldCamera.recording);
-                    }
-                    else
-                    {
-                        _heldCamera.Flip();
-                    }
+                    Console.WriteLine("error: the player holds no camera");
                     return true;
                 case "key" when args.Length == 1 && Enum.TryParse(args[0], true, out KeyCode key) && Enum.IsDefined(key):
                     Input.PressKey(key);
@@ -305,8 +299,8 @@ namespace SpookScope.Example
                 case FloatSetting f when float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out float value):
                     f.SetValue(value);
                     return true;
-                case EnumSetting e when e.GetChoices().Any(c => string.Equals(c, word, StringComparison.OrdinalIgnoreCase)):
-                    e.SetValue(e.GetChoices().FindIndex(c => string.Equals(c, word, StringComparison.OrdinalIgnoreCase)));
+                case EnumSetting e when e.GetChoices().FindIndex(c => string.Equals(c, word, StringComparison.OrdinalIgnoreCase)) is int choice && choice >= 0:
+                    e.SetValue(choice);
                     return true;
                 case KeyCodeSetting k when Enum.TryParse(word, true, out KeyCode key) && Enum.IsDefined(key):
                     k.SetValue(key);

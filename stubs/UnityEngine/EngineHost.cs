@@ -15,7 +15,6 @@ namespace UnityEngine
             Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime;
             Time.unscaledTime += deltaTime;
             Input.BeginFrame();
 

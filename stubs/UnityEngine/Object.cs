@@ -79,7 +79,7 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
-            return Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
+            return Live.OfType<T>().ToArray();
         }
 
         public static bool operator ==(Object x, Object y)
@@ -107,7 +107,6 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
-        private bool _activeSelf = true;
 
         public GameObject(string name)
         {
@@ -118,11 +117,10 @@ namespace UnityEngine
 
         public Transform transform { get; }
 
-        public bool activeSelf => _activeSelf;
-
-        public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value) => _activeSelf = value;
+        /// <summary>
+        /// Nothing here deactivates an object, so every live one is active.
+        /// </summary>
+        public bool activeInHierarchy => this != null;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -177,7 +175,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
 
-        public bool isActiveAndEnabled => this != null && enabled && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => this != null && enabled;
     }
 
     public class MonoBehaviour : Behaviour

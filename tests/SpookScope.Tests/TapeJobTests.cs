@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -12,8 +11,11 @@ namespace SpookScope.Tests
     {
         private const string Monster = "monster Snatcho 0 1.6 10 30\n";
 
-        private static int Views(string show) => (int)(float.Parse(Regex.Match(show, @"([\d.]+)(K?) VIEWS").Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)
-            * (Regex.Match(show, @"([\d.]+)(K?) VIEWS").Groups[2].Value == "K" ? 1000 : 1));
+        private static int Views(string show)
+        {
+            Match views = Regex.Match(show, @"([\d.]+)(K?) VIEWS");
+            return (int)(float.Parse(views.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) * (views.Groups[2].Value == "K" ? 1000 : 1));
+        }
 
         [Fact]
         public void TelemetryCardFollowsTheTape()
