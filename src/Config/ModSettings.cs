@@ -43,8 +43,21 @@ namespace SpookScope.Config
 
         private static bool _registeredInGameSettings;
         private static HudPresetMode _presetBeforeHidden = HudPresetMode.Director;
+        private static MenuPresetSetting _menuPreset;
 
-        public static HudPresetMode CurrentPreset { get => PresetSetting.Value; set => PresetSetting.Value = value; }
+        /// <summary>
+        /// The preset in force. Setting it (as F7 and F8 do) saves it and shows it in the game's
+        /// settings menu, so the menu never lists a preset the HUD has left.
+        /// </summary>
+        public static HudPresetMode CurrentPreset
+        {
+            get => PresetSetting.Value;
+            set
+            {
+                PresetSetting.Value = value;
+                _menuPreset?.Show(value);
+            }
+        }
         public static float HudScale => HudScaleSetting.Value;
         public static bool ShowViewfinderGrid => ViewfinderGridSetting.Value;
         public static bool ShowSubjectScanner => SubjectScannerSetting.Value;
@@ -109,7 +122,7 @@ namespace SpookScope.Config
             }
             _registeredInGameSettings = true;
 
-            handler.AddSetting(new MenuPresetSetting(PresetSetting));
+            handler.AddSetting(_menuPreset = new MenuPresetSetting(PresetSetting));
             handler.AddSetting(new MenuFloatSetting(HudScaleSetting, 0.7f, 1.5f));
             handler.AddSetting(new MenuBoolSetting(ViewfinderGridSetting));
             handler.AddSetting(new MenuBoolSetting(SubjectScannerSetting));
@@ -262,6 +275,8 @@ namespace SpookScope.Config
             public override List<string> GetChoices() => new List<string>(Enum.GetNames(typeof(HudPresetMode)));
 
             public override void ApplyValue() => _saved.Value = (HudPresetMode)Value;
+
+            public void Show(HudPresetMode preset) => Value = (int)preset;
 
             public string GetDisplayName() => "SpookScope " + _saved.DisplayName;
         }

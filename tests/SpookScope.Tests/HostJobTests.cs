@@ -78,13 +78,14 @@ namespace SpookScope.Tests
         public void HotkeysToggleHideCycleAndNightShot()
         {
             string output = Harness.Play(
-                "camera\nwait 0.1\nkey F7\nwait 0.1\nshow\nkey F7\nwait 0.1\nkey F8\nwait 0.1\nshow\nkey N\nwait 0.1\nshow\n" +
+                "camera\nwait 0.1\nkey F7\nwait 0.1\nshow\nkey F7\nwait 0.1\nkey F8\nwait 0.1\nshow\nsettings\nkey N\nwait 0.1\nshow\n" +
                 "input off\nkey F8\nwait 0.1\nshow\ninput on\nset SpookScope Cycle Preset Key None\nkey F8\nwait 0.1\nshow\n");
             string[] shows = Harness.Shows(output);
 
             Assert.Contains("HUD: HIDDEN", shows[0]);
             Assert.DoesNotContain("TAPE READY", shows[0]);
             Assert.Contains("HUD PRESET: COMPACTBAR", shows[1]);
+            Assert.Contains("SpookScope HUD Preset = CompactBar", shows[1]);
             Assert.Contains("NIGHT-SHOT: ON", shows[2]);
             Assert.Contains("NIGHT-SHOT: ON", shows[3]);
             Assert.DoesNotContain("HUD PRESET", shows[4]);
