@@ -37,13 +37,17 @@ namespace SpookScope.Core
         private static readonly List<DroppedCameraPing> ActivePings = new List<DroppedCameraPing>(4);
         private static float _lastRefreshTime;
         private static float _lastFallbackFindTime;
+        private static bool _cameraRegistered;
 
         public static IReadOnlyList<DroppedCameraPing> Pings => ActivePings;
 
         public static void RegisterCamera(VideoCamera cam)
         {
             if (cam != null)
+            {
                 TrackedCameras.Add(cam);
+                _cameraRegistered = true;
+            }
         }
 
         public static void UnregisterCamera(VideoCamera cam)
@@ -61,9 +65,10 @@ namespace SpookScope.Core
             isHeldLocal = false;
             PruneDestroyed();
 
-            // A scene-wide search is costly, so it runs only when nothing has registered and at
-            // most once every 2 seconds.
-            if (TrackedCameras.Count == 0 && (Time.unscaledTime - _lastFallbackFindTime) > 2.0f)
+            // A scene-wide search is costly, so it runs only while no camera has registered through
+            // the patches (never, under the game's own loader) and at most once every 2 seconds.
+            // Cameras it found before do not stop it, so a camera made later is still found.
+            if (!_cameraRegistered && (Time.unscaledTime - _lastFallbackFindTime) > 2.0f)
             {
                 _lastFallbackFindTime = Time.unscaledTime;
                 var found = UnityEngine.Object.FindObjectsByType<VideoCamera>(FindObjectsSortMode.None);

@@ -33,10 +33,11 @@ namespace SpookScope.Tests
         [Fact]
         public void LoadsUnderTheGamesLoaderWithDefaultsAndNoPatches()
         {
-            (string output, string dir) = Harness.RunChild("vanilla", "settings\ncamera\nmonster Snatcho 0 1.6 10 30\nrecord\nwait 3\nshow\n");
+            (string output, string dir) = Harness.RunChild("vanilla", "settings\ncrew 3 1.6 5\nwait 0.1\ncamera\nmonster Snatcho 0 1.6 10 30\nrecord\nwait 3\nshow\n");
 
             Assert.Single(Regex.Matches(output, Regex.Escape(InitLine)));
             Assert.Contains("SpookScope HUD Scale = 1 (0.7-1.5)", output);
+            // The crewmate's camera, found first, does not hide the camera taken after it.
             Assert.Contains("REC • LIVE TAPE", output);
             // No PushFrame postfix, so no comments.
             Assert.DoesNotContain("@", output);
