@@ -453,10 +453,10 @@ namespace SpookScope.UI
                 // fades out by 9.5 s. A negative elapsed gives alpha 0, so that card is skipped.
                 float fadeIn = Mathf.Clamp01(elapsedSec / 0.22f);
                 float fadeOut = Mathf.Clamp01((9.5f - elapsedSec) / 1.25f);
-                float demoAlpha = fadeIn * fadeOut;
+                float alpha = fadeIn * fadeOut;
 
                 // Skipped cards take no space, so the cards below move up.
-                if (demoAlpha <= 0.02f)
+                if (alpha <= 0.02f)
                 {
                     continue;
                 }
@@ -465,16 +465,16 @@ namespace SpookScope.UI
                 Rect cardRect = new Rect(x, cursorY, boxWidth, cardH);
 
                 Color innerBg = BgCardDark;
-                innerBg.a *= demoAlpha;
+                innerBg.a *= alpha;
                 FillRect(cardRect, innerBg);
 
                 // Accent progress/clip line on the left (green for high-value, cyan for normal)
                 Color accentCol = c.IsHighValueHighlight ? QuotaGreen : PaceCyan;
-                accentCol.a *= demoAlpha;
+                accentCol.a *= alpha;
                 FillRect(new Rect(x, cursorY, Mathf.Max(2f, 3f * scale), cardH), accentCol);
 
                 Color oldG = GUI.color;
-                GUI.color = new Color(1f, 1f, 1f, demoAlpha);
+                GUI.color = new Color(1f, 1f, 1f, alpha);
 
                 // Timecode and handle
                 int m = Mathf.FloorToInt(c.ClipTimestamp / 60f);
@@ -519,13 +519,11 @@ namespace SpookScope.UI
 
                 float bw = 215f * scale;
                 float bh = 22f * scale;
-                // Despite the names, "by" holds the horizontal position and "bx" the vertical one.
-                // Rect below takes them in that order. The tag is centred under the ring and kept
-                // 12 px inside the screen edges.
-                float by = Mathf.Clamp(cx - (bw * 0.5f), 12f, Screen.width - bw - 12f);
-                float bx = Mathf.Clamp(cy + ringSize * 0.5f + (4f * scale), 12f, Screen.height - bh - 12f);
+                // The tag is centred under the ring and kept 12 px inside the screen edges.
+                float bx = Mathf.Clamp(cx - (bw * 0.5f), 12f, Screen.width - bw - 12f);
+                float by = Mathf.Clamp(cy + ringSize * 0.5f + (4f * scale), 12f, Screen.height - bh - 12f);
 
-                Rect tagRect = new Rect(by, bx, bw, bh);
+                Rect tagRect = new Rect(bx, by, bw, bh);
                 FillRect(tagRect, new Color(0.06f, 0.04f, 0.02f, 0.82f));
                 DrawOutline(tagRect, 1f, pulseCol);
 
@@ -617,11 +615,11 @@ namespace SpookScope.UI
 
             // Fonts use the rounded scale. At 0.7, for example, 11*0.7 rounds to 8 and the
             // header's minimum of 9 takes over.
-            float textCap = currentScaleKey / 100f;
+            float textScale = currentScaleKey / 100f;
 
             _headerStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(9, Mathf.RoundToInt(11f * textCap)),
+                fontSize = Mathf.Max(9, Mathf.RoundToInt(11f * textScale)),
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.MiddleLeft,
                 richText = true,
@@ -631,7 +629,7 @@ namespace SpookScope.UI
 
             _bigMetricStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(13, Mathf.RoundToInt(17f * textCap)),
+                fontSize = Mathf.Max(13, Mathf.RoundToInt(17f * textScale)),
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.MiddleLeft,
                 richText = true,
@@ -641,7 +639,7 @@ namespace SpookScope.UI
 
             _subMetricStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(9, Mathf.RoundToInt(11f * textCap)),
+                fontSize = Mathf.Max(9, Mathf.RoundToInt(11f * textScale)),
                 fontStyle = FontStyle.Normal,
                 alignment = TextAnchor.MiddleLeft,
                 richText = true,
@@ -651,7 +649,7 @@ namespace SpookScope.UI
 
             _badgeStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textCap)),
+                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textScale)),
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.MiddleCenter,
                 richText = false
@@ -660,7 +658,7 @@ namespace SpookScope.UI
 
             _subjectStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textCap)),
+                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textScale)),
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.MiddleCenter,
                 richText = false
@@ -669,7 +667,7 @@ namespace SpookScope.UI
 
             _commentHandleStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textCap)),
+                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textScale)),
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.MiddleLeft,
                 wordWrap = false
@@ -678,7 +676,7 @@ namespace SpookScope.UI
 
             _commentBodyStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(9, Mathf.RoundToInt(11f * textCap)),
+                fontSize = Mathf.Max(9, Mathf.RoundToInt(11f * textScale)),
                 fontStyle = FontStyle.Normal,
                 alignment = TextAnchor.UpperLeft,
                 wordWrap = true
@@ -687,7 +685,7 @@ namespace SpookScope.UI
 
             _beaconStyle = new GUIStyle(GUI.skin.label)
             {
-                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textCap)),
+                fontSize = Mathf.Max(8, Mathf.RoundToInt(10f * textScale)),
                 fontStyle = FontStyle.Bold,
                 alignment = TextAnchor.MiddleCenter,
                 wordWrap = false
