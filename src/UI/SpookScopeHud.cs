@@ -158,12 +158,12 @@ namespace SpookScope.UI
         }
 
         // ---------------------------------------------------------------------
-        // PHASE 1 & 4: PROFESSIONAL VIEWFINDER FRAMES (safe-zone margins)
+        // PROFESSIONAL VIEWFINDER FRAMES (safe-zone margins)
         // ---------------------------------------------------------------------
         private static void DrawViewfinderFrameGuides(TapeTelemetrySnapshot telemetry, float scale)
         {
-            float screenW = (float)Screen.width;
-            float screenH = (float)Screen.height;
+            float screenW = Screen.width;
+            float screenH = Screen.height;
 
             float marginX = screenW * 0.085f;
             float marginY = screenH * 0.095f;
@@ -197,8 +197,8 @@ namespace SpookScope.UI
                 {
                     // Ticks are 2*arm+1 long and start arm before the point, so the 1 px line is
                     // centred on gx and gy.
-                    float gx = marginX + (safeW * ((float)ix / 3f));
-                    float gy = marginY + (safeH * ((float)iy / 3f));
+                    float gx = marginX + (safeW * (ix / 3f));
+                    float gy = marginY + (safeH * (iy / 3f));
 
                     // Small horizontal tick
                     FillRect(new Rect(gx - gridArm, gy, gridArm * 2f + 1f, 1f), HairlineGrid);
@@ -239,7 +239,7 @@ namespace SpookScope.UI
             float cardW = (compact ? 256f : 292f) * scale;
             float cardH = (compact ? 74f : 124f) * scale;
             // Anchor to top-right to keep left region clear for the vintage tape timecode
-            float x = (float)Screen.width - cardW - 22f * scale;
+            float x = Screen.width - cardW - 22f * scale;
             float y = 20f * scale;
 
             Rect cardRect = new Rect(x, y, cardW, cardH);
@@ -352,7 +352,7 @@ namespace SpookScope.UI
         }
 
         // ---------------------------------------------------------------------
-        // PHASE 2 & 3: SMART SUBJECT DIRECTORS & CLIP LIMIT PROTECTOR
+        // SMART SUBJECT DIRECTORS & CLIP LIMIT PROTECTOR
         // ---------------------------------------------------------------------
         private static void DrawSubjectBrackets(IReadOnlyList<TrackedSubjectTarget> targets, float scale)
         {
@@ -426,12 +426,12 @@ namespace SpookScope.UI
         }
 
         // ---------------------------------------------------------------------
-        // PHASE 5: IN-GAME COMMENTARY FEED (Clean stylish fade-in, no text typewriter wave)
+        // IN-GAME COMMENTARY FEED (Clean stylish fade-in, no text typewriter wave)
         // ---------------------------------------------------------------------
         private static void DrawLiveCommentsFeed(IReadOnlyList<LiveSpookComment> comments, float scale)
         {
             float boxWidth = 282f * scale;
-            float x = (float)Screen.width - boxWidth - 22f * scale;
+            float x = Screen.width - boxWidth - 22f * scale;
             // This sits below the full telemetry card's bottom at 144*s.
             float cursorY = 154f * scale;
 
@@ -444,7 +444,7 @@ namespace SpookScope.UI
                 float elapsedSec = now - c.CreatedUnscaledTime;
 
                 // Expired comments are only skipped here and stay in the list.
-                if (elapsedSec > 9.5f)
+                if (elapsedSec > CommentFeed.CommentLifetimeSeconds)
                 {
                     continue;
                 }
@@ -452,7 +452,7 @@ namespace SpookScope.UI
                 // A comment fades in over 0.22 s, is fully visible from then until 8.25 s, and
                 // fades out by 9.5 s. A negative elapsed gives alpha 0, so that card is skipped.
                 float fadeIn = Mathf.Clamp01(elapsedSec / 0.22f);
-                float fadeOut = Mathf.Clamp01((9.5f - elapsedSec) / 1.25f);
+                float fadeOut = Mathf.Clamp01((CommentFeed.CommentLifetimeSeconds - elapsedSec) / 1.25f);
                 float alpha = fadeIn * fadeOut;
 
                 // Skipped cards take no space, so the cards below move up.
