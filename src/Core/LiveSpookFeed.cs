@@ -64,7 +64,7 @@ namespace SpookScope.Core
         public const int MaxVisibleComments = 5;
 
         private static float _lastAnyCommentTime = -10f;
-        private static int _DeterministicCounter = 0;
+        private static int _deterministicCounter = 0;
 
         public static IReadOnlyList<LiveSpookComment> Comments => ActiveComments;
 
@@ -135,10 +135,10 @@ namespace SpookScope.Core
             {
                 // A failure while generating the game's comment is ignored, and the fallback text
                 // below is used instead.
-                var commentLock = best.contentEvent.GenerateComment();
-                if (commentLock != null && !string.IsNullOrWhiteSpace(commentLock.Text))
+                var generated = best.contentEvent.GenerateComment();
+                if (generated != null && !string.IsNullOrWhiteSpace(generated.Text))
                 {
-                    rawComment = commentLock.Text.Trim();
+                    rawComment = generated.Text.Trim();
                 }
             }
             catch
@@ -157,7 +157,7 @@ namespace SpookScope.Core
             // The counter makes repeated subjects vary. For example, counter 0, id 2 and uniqueId
             // 5 give seed 67. That picks handle 7 ("quota_chaser"), emoticon 0 (67/7 = 9, 9 % 9 =
             // 0) and 12 + 22 = 34 likes.
-            int stableSeed = (_DeterministicCounter++) * 7919 + (id * 31) + uniqueId;
+            int stableSeed = _deterministicCounter++ * 7919 + (id * 31) + uniqueId;
             int viewerIdx = Math.Abs(stableSeed) % ViewerHandles.Length;
             int emoticonIdx = Math.Abs(stableSeed / 7) % Emoticons.Length;
 

@@ -112,7 +112,7 @@ namespace SpookScope.Core
             // Order matters. Removing "ContentEvent" first would turn "XContentEventProvider" into
             // "XProvider". Removing "ContentProvider" before "MonsterContentProvider" would leave
             // "Monster" in the name.
-            string anatomy = trimmed
+            string baseName = trimmed
                 .Replace("ContentEventProvider", string.Empty)
                 .Replace("MonsterContentProvider", string.Empty)
                 .Replace("ContentProvider", string.Empty)
@@ -122,15 +122,15 @@ namespace SpookScope.Core
                 .Trim('_', ' ', '-');
 
             // The input held nothing but stripped tokens, e.g. "ContentEvent(Clone)".
-            if (string.IsNullOrEmpty(anatomy))
+            if (string.IsNullOrEmpty(baseName))
             {
                 return "ANOMALY";
             }
 
-            var sb = new StringBuilder(anatomy.Length + 6);
-            for (int i = 0; i < anatomy.Length; i++)
+            var sb = new StringBuilder(baseName.Length + 6);
+            for (int i = 0; i < baseName.Length; i++)
             {
-                char c = anatomy[i];
+                char c = baseName[i];
                 if (c == '_')
                 {
                     // A run of underscores becomes one space, and no space is ever added at the
@@ -146,8 +146,8 @@ namespace SpookScope.Core
                 // Capitals inside an acronym stay together.
                 if (i > 0 && char.IsUpper(c))
                 {
-                    bool prevLower = char.IsLower(anatomy[i - 1]);
-                    bool nextLower = (i + 1 < anatomy.Length) && char.IsLower(anatomy[i + 1]);
+                    bool prevLower = char.IsLower(baseName[i - 1]);
+                    bool nextLower = (i + 1 < baseName.Length) && char.IsLower(baseName[i + 1]);
                     if (prevLower || nextLower)
                     {
                         if (sb.Length > 0 && sb[sb.Length - 1] != ' ')

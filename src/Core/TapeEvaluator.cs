@@ -200,7 +200,7 @@ namespace SpookScope.Core
             {
                 return "—";
             }
-            float quotaCap = Math.Max(1000f, (float)requiredQuota);
+            float quotaCap = Math.Max(1000f, requiredQuota);
             // Film used is floored at 5 s so very short takes do not inflate the rate.
             float viewsPerSec = (projectedViews / Math.Max(5f, filmUsedSeconds)) * 60f;
             float ratio = viewsPerSec / quotaCap;
@@ -287,12 +287,12 @@ namespace SpookScope.Core
                         {
                             for (int c = 0; c < clips.Count; c++)
                             {
-                                Clip clp = clips[c];
-                                if (clp == null)
+                                Clip clip = clips[c];
+                                if (clip == null)
                                 {
                                     continue;
                                 }
-                                if (ClipContentBufferField?.GetValue(clp) is ContentBuffer persistedBuffer && VisitedBuffers.Add(persistedBuffer))
+                                if (ClipContentBufferField?.GetValue(clip) is ContentBuffer persistedBuffer && VisitedBuffers.Add(persistedBuffer))
                                 {
                                     CollectFromBuffer(persistedBuffer, curve, ScratchCandidates);
                                 }
@@ -501,8 +501,8 @@ namespace SpookScope.Core
                 snapshot.CurrentDay = Math.Max(1, GameAPI.CurrentDay);
                 if (snapshot.RequiredQuotaViews <= 0 && SingletonAsset<BigNumbers>.Instance != null)
                 {
-                    int quotasCyclesMet = Math.Max(0, (snapshot.CurrentDay - 1) / 3);
-                    snapshot.RequiredQuotaViews = BigNumbers.GetQuota(quotasCyclesMet);
+                    int quotaCyclesMet = Math.Max(0, (snapshot.CurrentDay - 1) / 3);
+                    snapshot.RequiredQuotaViews = BigNumbers.GetQuota(quotaCyclesMet);
                 }
             }
             catch
