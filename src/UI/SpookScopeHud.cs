@@ -7,8 +7,9 @@ using SpookScope.Core;
 namespace SpookScope.UI
 {
     /// <summary>
-    /// The cinematic on-screen interface for SpookScope.
-    /// Features stylish constant-pixel lines, gorgeous radar brackets, view/money projections, news-style commentary feeds and toast notifications.
+    /// Draws the SpookScope HUD each repaint: the toast, dropped-camera beacons, viewfinder
+    /// guides, subject brackets, the telemetry card with projected views and money, and the
+    /// comment feed.
     /// </summary>
     public static class SpookScopeHud
     {
@@ -150,11 +151,11 @@ namespace SpookScope.UI
             brdCol.a *= alpha * 0.75f;
             DrawOutline(toastRect, 1f, brdCol);
 
-            Color oldG = GUI.color;
+            Color oldCol = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, alpha);
             // _badgeStyle has rich text off, so tags in the message print literally.
             GUI.Label(toastRect, ModSettings.LastToastMessage, _badgeStyle);
-            GUI.color = oldG;
+            GUI.color = oldCol;
         }
 
         // ---------------------------------------------------------------------
@@ -426,7 +427,7 @@ namespace SpookScope.UI
         }
 
         // ---------------------------------------------------------------------
-        // IN-GAME COMMENTARY FEED (Clean stylish fade-in, no text typewriter wave)
+        // IN-GAME COMMENTARY FEED
         // ---------------------------------------------------------------------
         private static void DrawLiveCommentsFeed(IReadOnlyList<LiveSpookComment> comments, float scale)
         {
@@ -473,7 +474,7 @@ namespace SpookScope.UI
                 accentCol.a *= alpha;
                 FillRect(new Rect(x, cursorY, Mathf.Max(2f, 3f * scale), cardH), accentCol);
 
-                Color oldG = GUI.color;
+                Color oldCol = GUI.color;
                 GUI.color = new Color(1f, 1f, 1f, alpha);
 
                 // Timecode and handle
@@ -483,9 +484,9 @@ namespace SpookScope.UI
                 string header = string.Format("{0}  @{1}  •  {2:00}:{3:00}  •  ♥ {4}", c.Emoticon, c.ViewerHandle, m, s, c.Likes);
                 GUI.Label(new Rect(x + 9f * scale, cursorY + 4f * scale, boxWidth - 14f * scale, 16f * scale), header, _commentHandleStyle);
 
-                // Display text (no typewriter wave)
+                // Display text
                 GUI.Label(new Rect(x + 9f * scale, cursorY + 21f * scale, boxWidth - 14f * scale, 24f * scale), c.Text, _commentBodyStyle);
-                GUI.color = oldG;
+                GUI.color = oldCol;
 
                 cursorY += cardH + 6f * scale;
             }
